@@ -11,6 +11,8 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(ChaosArena.ChaosArenaMod), "Chaos Arena", "1.0.0", "Chaos Arena")]
+
 namespace ChaosArena;
 
 public sealed class ChaosArenaMod : MelonMod
