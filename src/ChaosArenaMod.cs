@@ -520,7 +520,9 @@ public sealed class ChaosArenaMod : MelonMod
     {
         try
         {
-            Behaviour aiBrain = enemy.gameObject.GetComponent("AIBrain") as Behaviour;
+            // The untyped lookup hands back a Component wrapper, which only TryCast turns into the
+            // Behaviour under it.
+            Behaviour aiBrain = enemy.gameObject.GetComponent("AIBrain")?.TryCast<Behaviour>();
             if (aiBrain == null)
             {
                 WarnHealthDetectionUnavailable();
@@ -648,7 +650,9 @@ public sealed class ChaosArenaMod : MelonMod
         _hudObject.transform.localPosition = new Vector3(-0.31f, -0.17f, 0.85f);
         _hudObject.transform.localRotation = Quaternion.identity;
         _hudObject.transform.localScale = Vector3.one * 0.0006f;
-        RectTransform rect = (RectTransform)_hudObject.transform;
+        // The Canvas turned the transform into a RectTransform, but the property hands back a
+        // Transform wrapper, so the cast goes through TryCast as well.
+        RectTransform rect = _hudObject.transform.TryCast<RectTransform>();
         rect.sizeDelta = new Vector2(900f, 300f);
         _hudText = _hudObject.AddComponent<TextMeshProUGUI>();
         _hudText.fontSize = 40f;

@@ -5,9 +5,22 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+namespace Il2CppInterop.Runtime.InteropTypes
+{
+    // The interop base of the game's objects. Here every object already has its own type, so a
+    // cast is a plain one; the game's interop runtime builds a wrapper of the asked type instead.
+    public class Il2CppObjectBase
+    {
+        public T TryCast<T>() where T : Il2CppObjectBase
+        {
+            return this as T;
+        }
+    }
+}
+
 namespace UnityEngine
 {
-    public class Object
+    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         private bool _destroyed;
 
