@@ -338,7 +338,7 @@ public sealed class ChaosArenaMod : MelonMod
                     MelonPreferences.Save();
                 }
                 _nextActionTime = Time.time + Intermission;
-                MelonLogger.Msg("WAVE " + _wave + " CLEARED — score " + _score + ". Next wave in 5 seconds.");
+                MelonLogger.Msg("WAVE " + _wave + " CLEARED — score " + _score + ". Next wave in " + Intermission + " seconds.");
             }
             else if (Time.time >= _nextActionTime)
             {
