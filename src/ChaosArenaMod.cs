@@ -350,8 +350,7 @@ public sealed class ChaosArenaMod : MelonMod
     private void SpawnNextEnemy()
     {
         string barcode = SelectEnemyBarcode();
-        Vector3 spawnPosition;
-        if (!TryFindSpawnPosition(_spawnedThisWave, _waveSize, out spawnPosition))
+        if (!TryFindSpawnPosition(_spawnedThisWave, _waveSize, out Vector3 spawnPosition))
         {
             MelonLogger.Error("Could not find a floor spawn point near the arena start. Move to an open area and start again.");
             _spawnFailed = true;
